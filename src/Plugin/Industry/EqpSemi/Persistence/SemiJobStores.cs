@@ -1,10 +1,8 @@
 using System.IO;
 using System.Text.Json;
 using BRAVANIA.Core.Abstractions;
-using BRAVANIA.EqpSemi.Contracts;
 using BRAVANIA.EqpSemi.Jobs;
 using BRAVANIA.EqpSemi.Models;
-using BRAVANIA.Flow.Shared;
 using BRAVANIA.Plugin.SDK.Registration;
 
 namespace Plugin.Industry.EqpSemi.Persistence;

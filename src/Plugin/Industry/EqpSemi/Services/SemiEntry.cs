@@ -5,7 +5,6 @@ using BRAVANIA.EqpSemi.Tracking;
 using BRAVANIA.Equipment.States;
 using BRAVANIA.Material.Models;
 using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Behavior;
 using BRAVANIA.Plugin.SDK.Registration;
 using BRAVANIA.Process.Abstractions;
 using BRAVANIA.Process.Models;
