@@ -85,7 +85,7 @@ internal sealed class SemiJobStore
             if (old.Status != SemiJobStatus.Queued) throw new SemiJobStoreException("SEMI.JOB.STATE_CONFLICT", $"ProcessJob {processJobId} 当前状态 {old.Status}，不能绑定执行快照。");
             var next = old with
             {
-                Status = SemiJobStatus.Prepared,
+                Status = SemiJobStatus.Running,
                 ActivationId = activationId,
                 FlowBindingSnapshotId = flowBindingSnapshotId,
                 ChamberKey = chamberKey,
