@@ -115,7 +115,7 @@ while (Console.ReadLine() is { } line)
                 break;
         }
     }
-    catch (Exception ex) when (ex is not OutOfMemoryException)
+    catch (Exception ex)
     {
         Console.WriteLine("error: " + ex.Message);
     }
