@@ -42,7 +42,7 @@ var jobs = new List<Task>();
 while (Console.ReadLine() is { } line)
 {
     var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    if (a.Length == 0 || a[0].StartsWith('#')) continue;
+    if (a.Length == 0) continue;
     Console.WriteLine("> " + line);
     try
     {
