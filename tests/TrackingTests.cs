@@ -114,6 +114,9 @@ public sealed class TrackingTests
         var wafer = (await plant.Tracking.GetWaferAsync(SemiRefs.Wafer("C1.02")))!;
         Assert.True(wafer.PhysicalLocation.IsInCarrier("C1", 2));
         Assert.False(wafer.HasPhysicalDrift);
+        var onStage = new WaferSnapshot(wafer.Wafer, wafer.MaterialRef, new(new DeviceStageLocation("EQ1", "PM1"), LocationConfidence.Confirmed));
+        Assert.True(onStage.PhysicalLocation.IsOnDevice("EQ1", "PM1"));
+        Assert.False(onStage.HasPhysicalDrift);
         Assert.Equal("C1.01", Assert.Single(await plant.Tracking.GetWafersAtAsync(SemiRefs.Slot("C1", 1))).Wafer.WaferId);
         Assert.Empty(await plant.Tracking.GetWafersAtAsync(SemiRefs.Slot("C1", 3)));
         Assert.Empty(await plant.Tracking.GetWafersAtAsync(SemiRefs.Slot("C9", 1)));

@@ -69,7 +69,7 @@ public sealed record WaferSnapshot
     public WaferPhysicalLocationSnapshot PhysicalLocation { get; }
 
     /// <summary>构建快照时是否发现行业与物理位置不一致。</summary>
-    public bool HasPhysicalDrift => PhysicalLocation.IsUnknown ? Wafer.ProcessState != WaferProcessState.Unknown : !string.Equals(Wafer.CarrierId, PhysicalLocation.CarrierSlot?.CarrierId, StringComparison.OrdinalIgnoreCase);
+    public bool HasPhysicalDrift => PhysicalLocation.IsUnknown ? Wafer.ProcessState != WaferProcessState.Unknown : PhysicalLocation.DeviceStage is null && !string.Equals(Wafer.CarrierId, PhysicalLocation.CarrierSlot?.CarrierId, StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>Semi 行业晶圆账目发生状态变化。</summary>
