@@ -162,6 +162,13 @@ public sealed class JobTests
         Assert.Equal("活动配置缺少 Running Flow 绑定。", (await unbound.AnswerAsync(Plant.Job("cmd-1", "PJ1", "C1.01"))).Reason);
         Assert.Null(inactive.Runner.Current);
         Assert.Null(unbound.Runner.Current);
+        // A start that throws before its execution is bound is not replayed as accepted.
+        using var unnamed = new Plant(snapshotId: " ");
+        await unnamed.LoadAsync();
+        var job = Plant.Job("cmd-1", "PJ1", "C1.01");
+        await Assert.ThrowsAsync<ArgumentException>(() => unnamed.Entry.RunAsync(job));
+        var replay = await unnamed.AnswerAsync(job);
+        Assert.Equal((false, SemiJobStatus.Faulted), (replay.Success, replay.Status));
     }
 
     [Fact]

@@ -34,7 +34,7 @@ internal sealed class Plant : IDisposable
     public readonly SemiRuntimeParticipant Participant;
     public readonly FlowContext Context = new();
 
-    public Plant(string? root = null, bool activated = true, bool runningFlow = true)
+    public Plant(string? root = null, bool activated = true, bool runningFlow = true, string snapshotId = "S1")
     {
         Root = root ?? Path.Combine(Path.GetTempPath(), "semi-tests-" + Guid.NewGuid().ToString("N"));
         var paths = new StoragePathService(Root);
@@ -45,7 +45,7 @@ internal sealed class Plant : IDisposable
         if (runningFlow) flows[EquipmentState.Running] = new("SemiProduction");
         Entry = new SemiEntry(Tracking, Ledger, new ProcessStartPreparer("PM1", new ProcessRecipe(RecipeId, "R1")), Process, Runner,
             new SemiJobStore(paths, json, Log), new MachineActivationService(activated ? new MachineActivation(Guid.NewGuid()) : null),
-            new StateFlowBindingService(new StateFlowBindingSnapshot("S1", flows)), new LoggingProjectionSink(Log), Runner);
+            new StateFlowBindingService(new StateFlowBindingSnapshot(snapshotId, flows)), new LoggingProjectionSink(Log), Runner);
         Participant = new SemiRuntimeParticipant(Tracking, Entry, new EqpPerformanceBridge(Bus, Log), Log);
     }
 

@@ -167,6 +167,11 @@ internal sealed class SemiEntry : ISemiEntry
             TryRecovery(command.ProcessJobId, "作业启动准备被取消，无法证明终态。");
             throw;
         }
+        catch (Exception ex)
+        {
+            TryRecovery(command.ProcessJobId, $"作业启动准备异常，无法证明终态：{ex.Message}");
+            throw;
+        }
         finally { _gate.Release(); }
 
         // The Flow runs without the gate, so Stop and Abort can take the gate and act while
