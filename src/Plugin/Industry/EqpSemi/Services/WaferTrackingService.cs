@@ -93,16 +93,17 @@ public sealed class WaferTrackingService : IWaferTrackingService, IDisposable
                 if (carrier.State == CarrierState.Unknown)
                 {
                     var machine = GetOrCreateCarrierMachineLocked(loadPortId, carrier.State);
+                    machine.SyncState(carrier.State);
                     machine.Fire(CarrierTrigger.ArrivedAtPort);
                     carrier.State = machine.Current;
                 }
                 else
                 {
                     // Material 可能已经处于持久化物理状态；不能再发 ArrivedAtPort 让状态机回退。
-                    GetOrCreateCarrierMachineLocked(loadPortId, carrier.State);
+                    GetOrCreateCarrierMachineLocked(loadPortId, carrier.State).SyncState(carrier.State);
                 }
                 // An arrival on an occupied port replaces the carrier entry. The port's existing
-                // state machine is reused as it is, not recreated.
+                // state machine is reused, not recreated, and starts from the new carrier's state.
                 _carriersByPort[loadPortId] = carrier;
             }
             // Persist and the event run after _gate is released, because Persist takes _gate
@@ -212,9 +213,9 @@ public sealed class WaferTrackingService : IWaferTrackingService, IDisposable
                 {
                     // Re-mapping the same carrier overwrites wafers with the same derived ID,
                     // resetting their process state from the map. Their existing state machines
-                    // are kept.
+                    // are kept and reset to the same state.
                     _wafersById[wafer.WaferId] = wafer;
-                    GetOrCreateWaferMachineLocked(wafer.WaferId, wafer.ProcessState);
+                    GetOrCreateWaferMachineLocked(wafer.WaferId, wafer.ProcessState).SyncState(wafer.ProcessState);
                 }
             }
             Persist();
