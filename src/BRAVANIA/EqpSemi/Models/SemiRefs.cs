@@ -19,5 +19,5 @@ public static class SemiRefs
     public static ContainerRef Carrier(string carrierId) => new(SemiMaterialIds.DomainId, "Carrier", carrierId);
 
     /// <summary>构造载具槽位 PositionRef。</summary>
-    public static PositionRef Slot(string carrierId, int slot) => new(global::BRAVANIA.Material.Models.PositionOwnerRef.FromContainer(Carrier(carrierId)), slot);
+    public static PositionRef Slot(string carrierId, int slot) => new(PositionOwnerRef.FromContainer(Carrier(carrierId)), slot);
 }

@@ -64,7 +64,7 @@ public sealed class SemiCarrierArriveNode : SemiTrackingNodeBase
     [Param(Label = "批次ID", Group = "载具", Order = 3)]
     public string LotId { get; set; } = string.Empty;
 
-    public override Task<BRAVANIA.Flow.Models.FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
+    public override Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
     {
         return RunAsync(
             (t, token) => t.NotifyCarrierArrivedAsync(LoadPortId, new Carrier(CarrierId, SlotCount)
@@ -91,7 +91,7 @@ public sealed class SemiCarrierMapNode : SemiTrackingNodeBase
     [Param(Label = "SlotMap变量名", Group = "载具", Order = 1, Required = true)]
     public string SlotMapVariable { get; set; } = "slotMap";
 
-    public override Task<BRAVANIA.Flow.Models.FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
+    public override Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
     {
         // The variable holds one digit per slot, for example "1100" for four slots: two wafers
         // then two empty.
@@ -129,7 +129,7 @@ public sealed class SemiCarrierDepartNode : SemiTrackingNodeBase
     [Param(Label = "LoadPort ID", Group = "载具", Order = 0, Required = true)]
     public string LoadPortId { get; set; } = string.Empty;
 
-    public override Task<BRAVANIA.Flow.Models.FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
+    public override Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
     {
         return RunAsync(
             (t, token) => t.NotifyCarrierDepartedAsync(LoadPortId, token),
@@ -161,7 +161,7 @@ public sealed class SemiWaferStateNode : SemiTrackingNodeBase
     [Param(Label = "配方名", Group = "晶圆", Order = 2)]
     public string RecipeName { get; set; } = string.Empty;
 
-    public override Task<BRAVANIA.Flow.Models.FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
+    public override Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
     {
         return RunAsync(
             (t, token) => t.NotifyWaferProcessStateChangedAsync(SemiRefs.Wafer(WaferId), State, RecipeName, token),

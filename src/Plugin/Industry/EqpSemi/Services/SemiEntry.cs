@@ -75,7 +75,7 @@ internal sealed class SemiEntry : ISemiEntry
         ProductionStartContext startContext;
         try
         {
-            if (_store.TryGetFault(out var fault)) return Reject(command.ProcessJobId, SemiJobStatus.Faulted, "SEMI.STORE.FAULTED", fault!);
+            if (_store.TryGetFault(out var fault)) return Reject(command.ProcessJobId, SemiJobStatus.Faulted, "SEMI.STORE.FAULTED", fault);
             var invalid = Validate(command);
             if (invalid is not null) return invalid;
             // The same ProcessJobId is let through on purpose, so a resend reaches Accept and gets
