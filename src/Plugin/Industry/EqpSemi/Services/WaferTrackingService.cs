@@ -664,9 +664,9 @@ public sealed class WaferTrackingService : IWaferTrackingService, IDisposable
 
     private static bool IsWaferRef(MaterialRef material)
     {
-        // These literals must stay equal to the values used by SemiRefs.Wafer, or the service's
+        // The type literal must stay equal to the one used by SemiRefs.Wafer, or the service's
         // own refs would fail validation.
-        return string.Equals(material.DomainId, "Semi", StringComparison.Ordinal)
+        return string.Equals(material.DomainId, SemiMaterialIds.DomainId, StringComparison.Ordinal)
             && string.Equals(material.MaterialTypeId, "Wafer", StringComparison.Ordinal)
             && !string.IsNullOrWhiteSpace(material.MaterialId);
     }
