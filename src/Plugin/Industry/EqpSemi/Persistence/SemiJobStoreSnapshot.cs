@@ -2,7 +2,7 @@ using BRAVANIA.EqpSemi.Jobs;
 
 namespace Plugin.Industry.EqpSemi.Persistence;
 
-/// <summary>EF JSON과 호환되는 SEMI Job/ControlJob 영속 스냅샷 (ADR-F7, F12).</summary>
+/// <summary>EF JSON과 호환되는 SEMI Job/ControlJob 영속 스냅샷.</summary>
 internal sealed record SemiJobRecord(
     string CommandId,
     string JobId,
